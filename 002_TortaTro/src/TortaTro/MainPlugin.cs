@@ -23,13 +23,13 @@ namespace TortaTro
             CreateRibbonPanel(application, tabName, "Concrete Work", new (string, string, string)[]
             {
                 ("BendingAndTag", "TortaTro.BendingAndTag", "TortaTro.Resources.icon1.png"),
-                ("IsolateRebarsByHostCategory", "TortaTro.IsolateRebarsByHostCategory", "TortaTro.Resources.icon2.png")
+                ("IsolateRebarsByHostCategory", "HideRebarsByHostCategory", "TortaTro.Resources.icon2.png")
             });
 
             // Create the second panel with one button
             CreateRibbonPanel(application, tabName, "Productivity", new (string, string, string)[]
             {
-                ("StructBlocks", "TortaTro.StructBlocks", "TortaTro.Resources.icon3.png")
+                ("StructBlocks", "StructBlocks.Command", "TortaTro.Resources.icon3.png")
             });
 
             return Result.Succeeded;
