@@ -1,5 +1,5 @@
 // A plain stand-in for Revit's API (the user interface part): Revit cannot run here. Picks are typed
-// on standard input, dialogs are written to standard output, and the ribbon and panes are only kept.
+// on standard input, dialogs are written to standard output, and the ribbon and panes have no screen.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -101,7 +101,6 @@ namespace Autodesk.Revit.UI
     public class UIControlledApplication
     {
         private readonly HashSet<string> tabs = new HashSet<string>();
-        internal readonly List<RibbonPanel> Panels = new List<RibbonPanel>();
 
         public void CreateRibbonTab(string tabName)
         {
@@ -109,14 +108,8 @@ namespace Autodesk.Revit.UI
                 throw new ArgumentException($"The tab {tabName} already exists.");
         }
 
-        public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
-        {
-            var panel = new RibbonPanel();
-            Panels.Add(panel);
-            return panel;
-        }
-
-        public RibbonPanel CreateRibbonPanel(string panelName) => CreateRibbonPanel(null, panelName);
+        public RibbonPanel CreateRibbonPanel(string tabName, string panelName) => new RibbonPanel();
+        public RibbonPanel CreateRibbonPanel(string panelName) => new RibbonPanel();
 
         /// <summary>The provider sets the pane up at once, as in Revit.</summary>
         public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider)
@@ -128,14 +121,7 @@ namespace Autodesk.Revit.UI
 
     public class RibbonPanel
     {
-        internal readonly List<RibbonItem> Items = new List<RibbonItem>();
-
-        public RibbonItem AddItem(PushButtonData itemData)
-        {
-            var button = new PushButton();
-            Items.Add(button);
-            return button;
-        }
+        public RibbonItem AddItem(PushButtonData itemData) => new PushButton();
     }
 
     public class RibbonItem { }
