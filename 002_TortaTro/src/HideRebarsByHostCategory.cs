@@ -50,17 +50,17 @@ public class HideRebarsByHostCategory : IExternalCommand
             transaction.Start();
 
             Autodesk.Revit.DB.View currentView = uidoc.ActiveView;
-            // The collector is scoped to the active view's id, so only elements this view
-            // currently collects are considered.
-            var rebarCollector = new FilteredElementCollector(doc, currentView.Id)
+            // The collectors take the whole document, as Undo does: a view's collector leaves out
+            // what is hidden in it, which an earlier Apply may have hidden.
+            var rebarCollector = new FilteredElementCollector(doc)
                 .OfCategory(BuiltInCategory.OST_Rebar)
                 .WhereElementIsNotElementType();
 
-            var fabricCollector = new FilteredElementCollector(doc, currentView.Id)
+            var fabricCollector = new FilteredElementCollector(doc)
                 .OfCategory(BuiltInCategory.OST_FabricReinforcement)
                 .WhereElementIsNotElementType();
 
-            // These ids are taken before any hiding, so they hold the full set found in the view
+            // These ids are taken before any hiding, so they hold the full set found in the document
             // at this point.
             var allRebars = rebarCollector.ToElementIds();
             var allFabricSheets = fabricCollector.ToElementIds();
@@ -86,7 +86,9 @@ public class HideRebarsByHostCategory : IExternalCommand
             }
             else
             {
-                // Hide elements that were previously visible
+                // Hide elements that were previously visible, and still exist
+                previousVisibleRebars.RemoveAll(id => !allRebars.Contains(id));
+                previousVisibleFabricSheets.RemoveAll(id => !allFabricSheets.Contains(id));
                 if (previousVisibleRebars.Count > 0)
                 {
                     uidoc.ActiveView.HideElements(previousVisibleRebars);
@@ -264,6 +266,8 @@ public class HideRebarsByHostCategory : IExternalCommand
 
         // This is read after the form closes, so the last selection is returned even if it was
         // already applied.
-        return comboBox.SelectedItem?.ToString() ?? string.Empty;
+        string selectedCategory = comboBox.SelectedItem?.ToString() ?? string.Empty;
+        form.Dispose();
+        return selectedCategory;
     }
 }

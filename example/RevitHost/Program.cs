@@ -34,7 +34,7 @@ namespace RevitHost
                 new Rebar(doc, floor, 1, Line.CreateBound(new XYZ(0.2, 5, 10.2), new XYZ(19.8, 5, 10.2)));
                 new FabricSheet(doc, wall);
                 var sheet = new View(doc, ViewType.DrawingSheet);
-                section = new View(doc, ViewType.Section);
+                section = new View(doc, ViewType.Section, new XYZ(0, -1, 0));
                 new Viewport(doc, sheet, section);
                 transaction.Commit();
             }

@@ -87,6 +87,15 @@ namespace Autodesk.Revit.DB
         internal double GetLength() => Math.Sqrt(DotProduct(this));
         public XYZ Normalize() => this / GetLength();
         public double AngleTo(XYZ o) => Math.Acos(Math.Max(-1, Math.Min(1, DotProduct(o) / (GetLength() * o.GetLength()))));
+
+        /// <summary>The angle from this vector to right, both seen on the plane of normal, counterclockwise about normal, in [0, 2π).</summary>
+        public double AngleOnPlaneTo(XYZ right, XYZ normal)
+        {
+            XYZ n = normal.Normalize();
+            double angle = Math.Atan2(CrossProduct(right).DotProduct(n), DotProduct(right) - DotProduct(n) * right.DotProduct(n));
+            return angle < 0 ? angle + 2 * Math.PI : angle;
+        }
+
         public bool IsAlmostEqualTo(XYZ o) => (this - o).GetLength() < 1e-9;
         public override string ToString() => $"({X:0.###}, {Y:0.###}, {Z:0.###})";
     }
@@ -163,8 +172,15 @@ namespace Autodesk.Revit.DB
     {
         internal readonly HashSet<ElementId> Hidden = new HashSet<ElementId>();
 
-        public View(Document document, ViewType viewType) : base(document) { ViewType = viewType; }
+        /// <summary>viewDirection points from the view towards its viewer; plans and sheets look down.</summary>
+        public View(Document document, ViewType viewType, XYZ viewDirection = null) : base(document)
+        {
+            ViewType = viewType;
+            ViewDirection = viewDirection ?? XYZ.BasisZ;
+        }
+
         public ViewType ViewType { get; }
+        public XYZ ViewDirection { get; }
 
         public void HideElements(ICollection<ElementId> elementIdSet)
         {
@@ -245,6 +261,9 @@ namespace Autodesk.Revit.DB
             Element element = document.GetElement(elementToRotate);
             XYZ origin = axis.GetEndPoint(0);
             XYZ direction = (axis.GetEndPoint(1) - origin).Normalize();
+            // As in Revit, a view-specific element turns only about an axis along its view's direction.
+            if (element.OwnerViewId != null && direction.CrossProduct(((View)document.GetElement(element.OwnerViewId)).ViewDirection).GetLength() > 1e-9)
+                throw new ArgumentException("The axis is not perpendicular to the plane of the element's view.");
             XYZ v = element.Point - origin;
             // Rodrigues' rotation of the point about the axis.
             element.Point = origin + v.Multiply(Math.Cos(angle)) + direction.CrossProduct(v).Multiply(Math.Sin(angle))

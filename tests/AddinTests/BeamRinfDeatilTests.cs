@@ -13,17 +13,17 @@ namespace AddinTests
         {
             var model = new SectionOnSheet(m =>
             {
-                // Near the top face, with a first leg at 45 degrees; then one near the bottom face.
-                new Rebar(m.Doc, m.Beam, 2, Line.CreateBound(new XYZ(0, 0, 1.8), new XYZ(2, 2, 1.8)), Line.CreateBound(new XYZ(2, 2, 1.8), new XYZ(10, 2, 1.8)));
+                // Near the top face, then near the bottom face.
+                m.BentUp(m.Beam, 2);
                 m.AlongX(m.Beam, 2, 0.2);
             });
 
             Result result = Host.Execute(new BeamRinfDeatil.BendingAndTag(), model.App, $"{model.Viewport.Id}\n", out _, out _);
 
             Assert.Equal(Result.Succeeded, result);
-            Assert.Equal(new[] { "(5, 1, -4.2) 0.785", "(5, 0, -5.8) 0" },
+            Assert.Equal(new[] { "(5, 0, -4.3) 0.785", "(5, 0, -5.8) 0" },
                 Host.InView<RebarBendingDetail>(model.Doc, model.Section).Select(d => $"{d.Point} {d.Rotation:0.###}"));
-            Assert.Equal(new[] { "(5, 1, -1.2)", "(5, 1, -1.2)", "(5, 0, -8.8)", "(5, 0, -8.8)" },
+            Assert.Equal(new[] { "(5, 0, -1.3)", "(5, 0, -1.3)", "(5, 0, -8.8)", "(5, 0, -8.8)" },
                 Host.InView<IndependentTag>(model.Doc, model.Section).Select(t => t.Point.ToString()));
             Assert.Same(model.Sheet, model.App.ActiveUIDocument.ActiveView);
             Assert.Equal(new[] { model.Sheet.Id }, model.App.ActiveUIDocument.GetOpenUIViews().Select(v => v.ViewId));

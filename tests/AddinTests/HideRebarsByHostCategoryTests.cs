@@ -64,23 +64,32 @@ namespace AddinTests
         }
 
         [Fact]
-        public void UndoShowsAllAgainAndClosingWithNothingChosenFails()
+        public void AnotherCategoryNoneAndUndoShowBarsHiddenBeforeAndClosingWithNothingChosenFails()
         {
-            List<ElementId> afterApply = null, afterUndo = null;
+            List<ElementId> afterApply = null, afterOther = null, afterUndo = null, afterNone = null;
             WhenDialogOpens((form, categories) =>
             {
                 categories.SelectedItem = "Floors";
                 Click(form, "Apply");
                 afterApply = Visible();
+                categories.SelectedItem = "Walls";
+                Click(form, "Apply");
+                afterOther = Visible();
                 Click(form, "Undo");
                 afterUndo = Visible();
+                Click(form, "Apply");
+                categories.SelectedItem = "None";
+                Click(form, "Apply");
+                afterNone = Visible();
                 categories.SelectedIndex = -1;
                 Click(form, "Close");
             });
 
             Assert.Equal(Result.Failed, Host.Execute(new HideRebarsByHostCategory(), model.App, "", out _, out string output));
             Assert.Equal(new[] { floorRebar.Id }, afterApply);
+            Assert.Equal(new[] { wallRebar.Id, fabricSheet.Id }, afterOther);
             Assert.Equal(new[] { wallRebar.Id, floorRebar.Id, beamRebar.Id, fabricSheet.Id }, afterUndo);
+            Assert.Equal(afterUndo, afterNone);
             Assert.Contains("Error: Invalid host category input.", output);
             Assert.Equal(afterUndo, Visible());
         }

@@ -54,8 +54,8 @@ namespace AddinTests
     }
 
     /// <summary>
-    /// A model as an opened file holds it: a beam, and a section view placed on a sheet through a
-    /// viewport, with what build adds; the sheet is the active view.
+    /// A model as an opened file holds it: a beam, and a section view looking along +Y placed on a sheet
+    /// through a viewport, with what build adds; the sheet is the active view.
     /// </summary>
     internal class SectionOnSheet
     {
@@ -72,7 +72,7 @@ namespace AddinTests
                 transaction.Start();
                 Beam = new Element(Doc, BuiltInCategory.OST_StructuralFraming, Host.Box(0, 0, 0, 10, 1, 2));
                 Sheet = new View(Doc, ViewType.DrawingSheet);
-                Section = new View(Doc, ViewType.Section);
+                Section = new View(Doc, ViewType.Section, new XYZ(0, -1, 0));
                 Viewport = new Viewport(Doc, Sheet, Section);
                 build?.Invoke(this);
                 transaction.Commit();
@@ -80,6 +80,10 @@ namespace AddinTests
             App = new UIApplication(Doc);
             App.ActiveUIDocument.ActiveView = Sheet;
         }
+
+        /// <summary>A bar at Z=1.8 whose first leg rises to it at 45 degrees in the section.</summary>
+        public Rebar BentUp(Element host, int bars) =>
+            new Rebar(Doc, host, bars, Line.CreateBound(new XYZ(0, 0, 1.6), new XYZ(0.2, 0, 1.8)), Line.CreateBound(new XYZ(0.2, 0, 1.8), new XYZ(10, 0, 1.8)));
 
         public Rebar AlongX(Element host, int bars, double z) => new Rebar(Doc, host, bars, Line.CreateBound(new XYZ(0, 0, z), new XYZ(10, 0, z)));
     }

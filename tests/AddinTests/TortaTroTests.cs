@@ -13,17 +13,17 @@ namespace AddinTests
         {
             var model = new SectionOnSheet(m =>
             {
-                m.AlongX(m.Beam, 2, 1.8);
+                m.BentUp(m.Beam, 2);
                 m.AlongX(m.Beam, 1, 0.2);
             });
 
             Result result = Host.Execute(new TortaTro.BendingAndTag(), model.App, $"{model.Viewport.Id}\n", out _, out _);
 
             Assert.Equal(Result.Succeeded, result);
-            Assert.Equal(new[] { "(5, 0, -4.2)", "(5, 0, -6.05)" },
-                Host.InView<RebarBendingDetail>(model.Doc, model.Section).Select(d => d.Point.ToString()));
+            Assert.Equal(new[] { "(5, 0, -4.3) 0.785", "(5, 0, -6.05) 0" },
+                Host.InView<RebarBendingDetail>(model.Doc, model.Section).Select(d => $"{d.Point} {d.Rotation:0.###}"));
             var tags = Host.InView<IndependentTag>(model.Doc, model.Section);
-            Assert.Equal(new[] { "(5, 0, -3.95)", "(5, 0, -3.85)", "(5, 0, -5.8)" }, tags.Select(t => t.Point.ToString()));
+            Assert.Equal(new[] { "(5, 0, -4.05)", "(5, 0, -3.95)", "(5, 0, -5.8)" }, tags.Select(t => t.Point.ToString()));
             Assert.All(tags, t => Assert.Equal(LeaderEndCondition.Attached, t.LeaderEndCondition));
             Assert.Same(model.Sheet, model.App.ActiveUIDocument.ActiveView);
         }
@@ -40,7 +40,9 @@ namespace AddinTests
             });
             var command = new TortaTro.BendingAndTag();
 
-            Assert.Equal(Result.Succeeded, Host.Execute(command, model.App, $"{threeD.Id} {sheetOnSheet.Id}\n", out _, out _));
+            Assert.Equal(Result.Succeeded, Host.Execute(command, model.App, $"{threeD.Id} {sheetOnSheet.Id}\n", out _, out string output));
+            Assert.Contains("Error: Rebar", output);
+            Assert.Empty(new FilteredElementCollector(model.Doc).OfClass(typeof(RebarBendingDetailType)));
             Assert.Empty(new FilteredElementCollector(model.Doc).OfClass(typeof(RebarBendingDetail)));
             Assert.Empty(new FilteredElementCollector(model.Doc).OfClass(typeof(IndependentTag)));
 

@@ -91,6 +91,7 @@ namespace BeamRinfDeatil
                 using (Transaction trans = new Transaction(doc, "Apply Bending Details and Notes to Rebars"))
                 {
                     trans.Start();
+                    List<string> failures = new List<string>();
 
                     foreach (var rebar in rebars)
                     {
@@ -141,13 +142,16 @@ namespace BeamRinfDeatil
                         }
                         catch (Exception ex)
                         {
-                            // Handle exceptions if bending detail or tag creation fails
+                            // A bar whose bending detail or tags fail is reported once the view is done
+                            failures.Add($"Rebar {rebar.Id}: {ex.Message}");
                         }
                     }
 
                     // One commit per view means a failure in one bar does not roll back the
                     // others, since each bar's errors are caught inside the loop.
                     trans.Commit();
+                    if (failures.Count > 0)
+                        TaskDialog.Show("Error", string.Join("\n", failures));
                 }
 
                 // Close the active view
@@ -232,17 +236,20 @@ namespace BeamRinfDeatil
                     // aligned with its first leg.
                     XYZ rebarDirection = (rebarCurve.GetEndPoint(1) - rebarCurve.GetEndPoint(0)).Normalize();
 
-                    // Calculate the rotation angle to align with the rebar's direction
-                    double rotationAngle = XYZ.BasisX.AngleTo(rebarDirection);
+                    // The detail lies in its view's plane, so it turns about the view direction
+                    XYZ viewDirection = ((View)doc.GetElement(bendingDetail.OwnerViewId)).ViewDirection;
+
+                    // Calculate the rotation angle to align with the rebar's direction, counterclockwise as the view shows it
+                    double rotationAngle = XYZ.BasisX.AngleOnPlaneTo(rebarDirection, viewDirection);
 
                     // Apply rotation to the bending detail
                     BoundingBoxXYZ bbox = bendingDetail.get_BoundingBox(null);
                     if (bbox != null)
                     {
                         XYZ origin = (bbox.Min + bbox.Max) / 2;
-                        // The rotation axis runs along Z through the centre of the detail's
-                        // bounding box.
-                        Line axis = Line.CreateBound(origin, origin + XYZ.BasisZ);
+                        // The rotation axis runs along the view direction through the centre of the
+                        // detail's bounding box.
+                        Line axis = Line.CreateBound(origin, origin + viewDirection);
 
                         ElementTransformUtils.RotateElement(doc, bendingDetail.Id, axis, rotationAngle);
                     }
@@ -299,6 +306,8 @@ namespace BeamRinfDeatil
 
                         // Move the tag to avoid overlapping
                         ElementTransformUtils.MoveElement(doc, tag.Id, tagPlacementPoint - tagBox.Min);
+                        // The next bar's tag is stacked one tag height further out
+                        position += new XYZ(0, 0, isNearTopCover ? tagHeight : -tagHeight);
                     }
                 }
             }

@@ -21,8 +21,10 @@ namespace TortaTro
             View originalView = uiDoc.ActiveView;
 
             IList<Element> selectedViewports = GetSelectedViewports(uiDoc, ref message);
-            // GetSelectedViewports has already set message for both cancel and empty selection, so
-            // Failed reports that text.
+            // GetSelectedViewports has already set message for both cancel and empty selection; a
+            // cancel returns null.
+            if (selectedViewports == null)
+                return Result.Cancelled;
             if (selectedViewports.Count == 0)
                 return Result.Failed;
 
@@ -76,6 +78,7 @@ namespace TortaTro
             catch (Autodesk.Revit.Exceptions.OperationCanceledException)
             {
                 message = "Operation cancelled.";
+                return null;
             }
 
             if (selectedElements.Count == 0)
@@ -107,6 +110,7 @@ namespace TortaTro
 
             // Store used positions to ensure uniqueness
             HashSet<XYZ> usedPositions = new HashSet<XYZ>(new XYZEqualityComparer());
+            List<string> failures = new List<string>();
 
             foreach (Rebar rebar in rebarsInView)
             {
@@ -152,14 +156,22 @@ namespace TortaTro
                         AlignBendingDetailWithRebar(doc, rebar, bendingDetailInstance);
                         CreateRebarTagsForSubelements(doc, rebar, view.Id, positionForDetailsAndTags, usedPositions);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        // The bar's changes, its new bending detail type too, are undone, and the
+                        // failure is reported once the view is done.
+                        trans.RollBack();
+                        failures.Add($"Rebar {rebar.Id}: {ex.Message}");
+                        continue;
                     }
                     // Each rebar gets its own transaction so the group can assimilate them into
                     // one undo step.
                     trans.Commit();
                 }
             }
+
+            if (failures.Count > 0)
+                TaskDialog.Show("Error", string.Join("\n", failures));
         }
 
         private XYZ AdjustPosition(XYZ position, HashSet<XYZ> usedPositions)
@@ -215,17 +227,18 @@ namespace TortaTro
                 {
                     Curve firstCurve = centerlineCurves[0];
                     XYZ curveDirection = (firstCurve.GetEndPoint(1) - firstCurve.GetEndPoint(0)).Normalize();
-                    // AngleTo returns an unsigned angle in [0, π], so bars pointing below the X
-                    // axis are rotated the same way as their mirror image.
-                    double angle = XYZ.BasisX.AngleTo(curveDirection);
+                    // The detail lies in its view's plane, so it turns about the view direction, by
+                    // the angle from X to the bar counterclockwise as the view shows it.
+                    XYZ viewDirection = ((View)doc.GetElement(bendingDetail.OwnerViewId)).ViewDirection;
+                    double angle = XYZ.BasisX.AngleOnPlaneTo(curveDirection, viewDirection);
 
                     BoundingBoxXYZ bbox = bendingDetail.get_BoundingBox(null);
                     if (bbox != null)
                     {
                         XYZ bendingDetailCenter = (bbox.Min + bbox.Max) / 2;
-                        // The rotation axis is vertical, through the detail's bounding box centre,
-                        // so the detail turns in place about world Z.
-                        Line axis = Line.CreateBound(bendingDetailCenter, bendingDetailCenter + XYZ.BasisZ);
+                        // The rotation axis runs along the view direction, through the detail's
+                        // bounding box centre, so the detail turns in place.
+                        Line axis = Line.CreateBound(bendingDetailCenter, bendingDetailCenter + viewDirection);
                         ElementTransformUtils.RotateElement(doc, bendingDetail.Id, axis, angle);
                     }
                 }
@@ -257,7 +270,7 @@ namespace TortaTro
                     tagPosition = AdjustPosition(tagPosition, usedPositions);
                     usedPositions.Add(tagPosition);
 
-                    IndependentTag tag = IndependentTag.Create(doc, view.Id, reference, false, tagMode, tagOrientation, tagPosition);
+                    IndependentTag tag = IndependentTag.Create(doc, view.Id, reference, true, tagMode, tagOrientation, tagPosition);
                     if (tag == null)
                     {
                         // A null tag aborts the remaining subelements of this bar, since the catch
