@@ -49,7 +49,6 @@ public class HideRebarsByHostCategory : IExternalCommand
         {
             transaction.Start();
 
-            Autodesk.Revit.DB.View currentView = uidoc.ActiveView;
             // The collectors take the whole document, as Undo does: a view's collector leaves out
             // what is hidden in it, which an earlier Apply may have hidden.
             var rebarCollector = new FilteredElementCollector(doc)
