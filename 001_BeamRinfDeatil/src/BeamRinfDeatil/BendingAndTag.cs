@@ -275,7 +275,7 @@ namespace BeamRinfDeatil
                     Reference subelementRef = subelement.GetReference();
 
                     // Calculate the tag placement point with Z offset
-                    XYZ tagPlacementPoint = position + new XYZ(0, 0, tagOffset); // Use tagOffset here
+                    XYZ tagPlacementPoint = position + new XYZ(0, 0, tagOffset);
 
                     // Create a tag for the subelement
                     IndependentTag tag = IndependentTag.Create(
@@ -300,9 +300,9 @@ namespace BeamRinfDeatil
                     if (tagBox != null)
                     {
                         double tagHeight = tagBox.Max.Z - tagBox.Min.Z;
-                        // This adds a second 1.5 feet in the same direction, so the target point
-                        // ends 3 feet from the midpoint.
-                        tagPlacementPoint = isNearTopCover ? tagPlacementPoint + new XYZ(0, 0, 1.5) : tagPlacementPoint - new XYZ(0, 0, 1.5); // 1.5 is the offset
+                        // This adds tagOffset a second time, so the target point ends 3 feet from
+                        // the midpoint.
+                        tagPlacementPoint = tagPlacementPoint + new XYZ(0, 0, tagOffset);
 
                         // Move the tag to avoid overlapping
                         ElementTransformUtils.MoveElement(doc, tag.Id, tagPlacementPoint - tagBox.Min);
