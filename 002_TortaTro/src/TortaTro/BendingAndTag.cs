@@ -141,12 +141,12 @@ namespace TortaTro
                         double baseZOffset = isEvenIndex ? -6.25 : -6.0;
                         isEvenIndex = !isEvenIndex;
 
-                        XYZ leftPoint = new XYZ(startPoint.X, startPoint.Y, startPoint.Z + baseZOffset);
-                        XYZ rightPoint = new XYZ(endPoint.X, endPoint.Y, endPoint.Z + baseZOffset);
+                        XYZ newStartPoint = new XYZ(startPoint.X, startPoint.Y, startPoint.Z + baseZOffset);
+                        XYZ newEndPoint = new XYZ(endPoint.X, endPoint.Y, endPoint.Z + baseZOffset);
                         // The midpoint of the bar's first start and last end, moved down by the
                         // offset. For a bar from Z=10 to Z=10 with offset -6, this gives Z=4 below
                         // the bar's centre.
-                        XYZ positionForDetailsAndTags = (leftPoint + rightPoint) / 2.0;
+                        XYZ positionForDetailsAndTags = (newStartPoint + newEndPoint) / 2.0;
 
                         // Adjust positionForDetailsAndTags to ensure uniqueness
                         positionForDetailsAndTags = AdjustPosition(positionForDetailsAndTags, usedPositions);
@@ -205,7 +205,7 @@ namespace TortaTro
         private Element CreateBendingDetail(Document doc, Rebar rebar, ElementId viewId, RebarBendingDetailType bendingDetailType, XYZ position)
         {
             double rotation = 0;
-            int shapeIndex = 0;
+            int barPosition = 0;
 
             View view = doc.GetElement(viewId) as View;
             // CreateBendingDetail only accepts section, elevation and detail views. Plan views
@@ -215,7 +215,7 @@ namespace TortaTro
                 throw new ArgumentException("Invalid viewId for bending detail.");
             }
 
-            return RebarBendingDetail.Create(doc, viewId, rebar.Id, shapeIndex, bendingDetailType, position, rotation);
+            return RebarBendingDetail.Create(doc, viewId, rebar.Id, barPosition, bendingDetailType, position, rotation);
         }
 
         private void AlignBendingDetailWithRebar(Document doc, Rebar rebar, Element bendingDetail)
